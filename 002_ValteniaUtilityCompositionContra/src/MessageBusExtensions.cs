@@ -357,7 +357,7 @@ public static class MessageBusExtensions
     /// with a single empty-valued tag. That second case is the location-aware default shape, and it
     /// keeps the plain queue name.
     /// </summary>
-    public static string GetRoutingTagsAwareQueueName(string baseQueueName, RoutingTagsList? routingTagsList)
+    public static string GetRoutingTagsAwareQueueName(this string baseQueueName, RoutingTagsList? routingTagsList)
     {
         // Add the routing tag hash to the queue name, except if there is only one routing tag and it is empty.
         if (routingTagsList is not null && routingTagsList.Count > 0 && !routingTagsList.TrueForAll(rtl => rtl.Count == 0) &&

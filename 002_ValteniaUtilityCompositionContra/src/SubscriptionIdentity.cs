@@ -53,6 +53,11 @@ namespace Valtenia.Utility.Composition.Contracts.Communication.Messaging
             QueueName = queueName;
         }
 
+        public SubscriptionIdentity(string exchangeName, string queueName)
+            : this(new List<string> { exchangeName }, queueName)
+        {
+        }
+
         public SubscriptionIdentity(string destinationName)
         {
             if (string.IsNullOrEmpty(destinationName))
