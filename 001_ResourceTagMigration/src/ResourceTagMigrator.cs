@@ -129,7 +129,7 @@ namespace ResourceTagMigration
                         // Publishing to the default exchange with the queue name as routing key
                         // delivers straight back into the original queue. The properties are kept
                         // as already migrated.
-                        await _managementClient.PublishAsync(queue.Vhost, queue.Name, new PublishInfo(string.Empty, message.Payload, PayloadEncoding.String, message.Properties));
+                        await _managementClient.PublishAsync(queue.Vhost, "amq.default", new PublishInfo(queue.Name, message.Payload, PayloadEncoding.String, message.Properties));
                         totalCount++;
                     }
                     await _managementClient.GetMessagesFromQueueAsync(queue.Vhost, temporaryName, new GetMessagesFromQueueInfo(1, AckMode.AckRequeueTrue, "auto"));
