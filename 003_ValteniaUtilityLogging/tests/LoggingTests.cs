@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
@@ -94,6 +98,38 @@ public class LoggingTests
         var messages = flush().Select(l => (string)l["logMessage"]!).ToList();
         Assert.Equal(["shown", "after edit"], messages.Where(m => !m.StartsWith("Default Log Level has changed")));
         Assert.Equal(3, messages.Count);
+    }
+
+    [Fact]
+    public async Task EventsReachTheCollectorWhoseAddressIsSet()
+    {
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var collector = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "OtlpCollector.dll"), port.ToString()]) { RedirectStandardOutput = true })!;
+        try
+        {
+            Assert.StartsWith("OTLP stand-in collector listening", await collector.StandardOutput.ReadLineAsync());
+            Environment.SetEnvironmentVariable("OpenTelemetry__Collector.Uri", $"http://127.0.0.1:{port}");
+            var (logger, flush) = UseFileLogging();
+
+            logger.Info("exported line");
+            flush();
+
+            var printed = new List<string>();
+            while (!printed.Contains("log [Information] exported line"))
+            {
+                printed.Add(await collector.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10))
+                    ?? throw new EndOfStreamException("The collector stopped."));
+            }
+            Assert.Contains($"resource service.name = {Contract.LoggerExtensions.GetServiceName()}", printed);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OpenTelemetry__Collector.Uri", null);
+            collector.Kill();
+        }
     }
 
     [Fact]
