@@ -10,8 +10,10 @@ if ! command -v rabbitmq-server >/dev/null 2>&1; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server curl >/dev/null
 fi
-rabbitmq-plugins --offline enable rabbitmq_management >/dev/null
-if ! rabbitmqctl status >/dev/null 2>&1; then
+if rabbitmqctl status >/dev/null 2>&1; then
+  rabbitmq-plugins enable rabbitmq_management >/dev/null
+else
+  rabbitmq-plugins --offline enable rabbitmq_management >/dev/null
   # Without systemd here, the broker is started directly, as the package's user.
   (cd /var/lib/rabbitmq && setsid runuser -u rabbitmq -- env HOME=/var/lib/rabbitmq rabbitmq-server \
     >/var/log/rabbitmq/console.log 2>&1 &)
