@@ -89,8 +89,13 @@ public class LoggingTests
         logger.Debug("hidden");
         logger.Info("shown");
         File.WriteAllText(ConfigFile, "{\"Vpms3Logging\":{\"LogLevel\":{\"Default\":\"Debug\"}}}");
-        for (var waited = 0; Vpms3LoggingSettings.LogLevelSwitch.MinimumLevel != LogEventLevel.Debug && waited < 200; waited++)
+        // The reload callback holds this lock while it switches the level and logs the change.
+        for (var waited = 0; waited < 200; waited++)
         {
+            lock (Vpms3LoggingSettings.LogLevelSwitch)
+            {
+                if (Vpms3LoggingSettings.LogLevelSwitch.MinimumLevel == LogEventLevel.Debug) break;
+            }
             Thread.Sleep(100);
         }
         logger.Debug("after edit");
