@@ -15,8 +15,9 @@ if rabbitmqctl status >/dev/null 2>&1; then
 else
   rabbitmq-plugins --offline enable rabbitmq_management >/dev/null
   # Without systemd here, the broker is started directly, as the package's user.
-  (cd /var/lib/rabbitmq && setsid runuser -u rabbitmq -- env HOME=/var/lib/rabbitmq rabbitmq-server \
-    >/var/log/rabbitmq/console.log 2>&1 &)
+  # Nothing that outlives this script keeps the caller's output open.
+  (cd /var/lib/rabbitmq && exec setsid runuser -u rabbitmq -- env HOME=/var/lib/rabbitmq rabbitmq-server) \
+    </dev/null >/var/log/rabbitmq/console.log 2>&1 &
 fi
 for _ in $(seq 1 120); do
   answers && exit 0
