@@ -52,7 +52,7 @@ namespace Valtenia.Utility.Logging
                     // service.name is null when GetEntryAssembly returns null.
                     options.ResourceAttributes = new Dictionary<string, object>
                     {
-                        ["service.name"] = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name
+                        ["service.name"] = Contract.LoggerExtensions.GetServiceName()
                     };
                 });
             }
