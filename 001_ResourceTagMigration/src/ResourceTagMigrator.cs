@@ -129,7 +129,7 @@ namespace ResourceTagMigration
                         // Publishing to the default exchange with the queue name as routing key
                         // delivers straight back into the original queue. The properties are kept
                         // as already migrated.
-                        await _managementClient.PublishAsync(queue.Vhost, "amq.default", new PublishInfo(queue.Name, message.Payload, PayloadEncoding.String, message.Properties));
+                        await _managementClient.PublishAsync(queue.Vhost, "amq.default", new PublishInfo(queue.Name, message.Payload, Enum.Parse<PayloadEncoding>(message.PayloadEncoding, true), message.Properties));
                         totalCount++;
                     }
                     await _managementClient.GetMessagesFromQueueAsync(queue.Vhost, temporaryName, new GetMessagesFromQueueInfo(1, AckMode.AckRequeueTrue, "auto"));
@@ -157,8 +157,9 @@ namespace ResourceTagMigration
                 foreach (var message in messages)
                 {
                     var newProperties = MigrateProperties(message);
-                    // The payload is sent as a string, and only the properties are rewritten.
-                    await _managementClient.PublishAsync(queue.Vhost, targetExchangeName, new PublishInfo("#", message.Payload, PayloadEncoding.String, newProperties));
+                    // The payload is sent in the encoding it was fetched in (base64 for a body that is
+                    // not UTF-8), and only the properties are rewritten.
+                    await _managementClient.PublishAsync(queue.Vhost, targetExchangeName, new PublishInfo("#", message.Payload, Enum.Parse<PayloadEncoding>(message.PayloadEncoding, true), newProperties));
                 }
                 await _managementClient.GetMessagesFromQueueAsync(queue.Vhost, queue.Name, new GetMessagesFromQueueInfo(1, AckMode.AckRequeueTrue, "auto"));
                 totalCount++;
@@ -215,9 +216,17 @@ namespace ResourceTagMigration
             // a rerun does not remove it.
             if (exchange.Name == newExchangeName)
                 return;
-            // The type, auto-delete, durable, internal and argument settings are carried over so
-            // the renamed exchange behaves like the old one.
+            // The type, auto-delete, durable, internal and argument settings, and the bindings to
+            // the dead-letter queues, are carried over so the renamed exchange behaves like the old one.
             await _managementClient.CreateExchangeAsync(queue.Vhost, newExchangeName, new ExchangeInfo(exchange.Type, exchange.AutoDelete, exchange.Durable, exchange.Internal, exchange.Arguments));
+            foreach (var binding in await _managementClient.GetBindingsWithSourceAsync(queue.Vhost, exchange.Name))
+            {
+                var bindingInfo = new BindingInfo(binding.RoutingKey, binding.Arguments);
+                if (binding.DestinationType == "queue")
+                    await _managementClient.CreateQueueBindingAsync(binding.Vhost, newExchangeName, binding.Destination, bindingInfo);
+                else
+                    await _managementClient.CreateExchangeBindingAsync(binding.Vhost, newExchangeName, binding.Destination, bindingInfo);
+            }
             await _managementClient.DeleteExchangeAsync(exchange);
         }
 

@@ -23,6 +23,7 @@ public class MigrationTests : IAsyncLifetime
     private string Exchange => $"Test{_id}.Headers";
     private string Local => $"Agent.Local{_id}:site1";
     private string LocalDeadLetters => $"Agent.Local{_id}:site1_dead";
+    private string DeadLetters => $"Dead{_id}";
     private string Global => $"Agent.Global{_id}";
     private string Mismatched => $"Agent.Mismatched{_id}:site2";
     private string Other => $"Other{_id}:site1";
@@ -31,16 +32,18 @@ public class MigrationTests : IAsyncLifetime
     {
         await _client.CreateExchangeAsync(Vhost, Exchange, new ExchangeInfo("headers", false, true, false));
         await _client.CreateExchangeAsync(Vhost, LocalDeadLetters, new ExchangeInfo("fanout", false, true, false));
+        await _client.CreateQueueAsync(Vhost, DeadLetters, new QueueInfo(false, true));
+        await _client.CreateQueueBindingAsync(Vhost, LocalDeadLetters, DeadLetters, new BindingInfo(""));
         await _client.CreateQueueAsync(Vhost, Local, new QueueInfo(false, true, new Dictionary<string, object> { ["x-dead-letter-exchange"] = LocalDeadLetters }));
         foreach (var (queue, location) in new[] { (Local, "site1"), (Global, "site9"), (Mismatched, "site1"), (Other, "site1") })
         {
             if (queue != Local) await _client.CreateQueueAsync(Vhost, queue, new QueueInfo(false, true));
             await _client.CreateQueueBindingAsync(Vhost, Exchange, queue, new BindingInfo("", new Dictionary<string, object> { ["location"] = location }));
         }
-        foreach (var queue in new[] { Local, Local, Global, Mismatched, Other })
+        foreach (var (queue, payload, encoding) in new[] { (Local, "text", PayloadEncoding.String), (Local, "/wABAg==", PayloadEncoding.Base64), (Global, "text", PayloadEncoding.String), (Global, "/wABAg==", PayloadEncoding.Base64), (Mismatched, "text", PayloadEncoding.String), (Other, "text", PayloadEncoding.String) })
         {
             var properties = new Dictionary<string, object> { ["headers"] = new Dictionary<string, object> { ["location"] = "site1", ["kind"] = "job" } };
-            await _client.PublishAsync(Vhost, "amq.default", new PublishInfo(queue, "payload of " + queue, PayloadEncoding.String, properties));
+            await _client.PublishAsync(Vhost, "amq.default", new PublishInfo(queue, payload, encoding, properties));
         }
     }
 
@@ -60,18 +63,24 @@ public class MigrationTests : IAsyncLifetime
 
         var migrated = $"Agent.Local{_id}".GetRoutingTagsAwareQueueName(new RoutingTagsList { new RoutingTags { { "location", "site1" } } });
         var queues = (await _client.GetQueuesAsync()).Where(q => q.Name.Contains(_id)).ToDictionary(q => q.Name);
-        Assert.Equal(new[] { migrated, Global, Mismatched, Other }.Order(), queues.Keys.Order());
+        Assert.Equal(new[] { migrated, DeadLetters, Global, Mismatched, Other }.Order(), queues.Keys.Order());
         Assert.Equal(migrated + "_dead", queues[migrated].Arguments["x-dead-letter-exchange"]?.ToString());
         var exchanges = (await _client.GetExchangesAsync()).Select(e => e.Name).Where(n => n.Contains(_id));
         Assert.Equal(new[] { Exchange, migrated + "_dead" }.Order(), exchanges.Order());
+        Assert.Single(await _client.GetBindingsWithSourceAsync(Vhost, migrated + "_dead"), b => b.Destination == DeadLetters);
 
-        foreach (var (queue, key, count) in new[] { (migrated, "rt_location", 2), (Global, "rt_location", 1), (Mismatched, "location", 1), (Other, "location", 1) })
+        foreach (var (queue, key, count) in new[] { (migrated, "rt_location", 2), (Global, "rt_location", 2), (Mismatched, "location", 1), (Other, "location", 1) })
         {
             var binding = Assert.Single(await _client.GetBindingsForQueueAsync(queues[queue]), b => b.Source == Exchange);
             Assert.Equal([key], binding.Arguments!.Keys);
             var messages = await Peek(queue);
             Assert.Equal(count, messages.Count);
             Assert.All(messages, headers => Assert.Equal($"{key}=site1 kind=job", string.Join(" ", headers.OrderByDescending(h => h.Key).Select(h => $"{h.Key}={h.Value}"))));
+        }
+        foreach (var queue in new[] { migrated, Global })
+        {
+            var payloads = await _client.GetMessagesFromQueueAsync(Vhost, queue, new GetMessagesFromQueueInfo(10, AckMode.AckRequeueTrue, "base64"));
+            Assert.Equal(new[] { "/wABAg==", "dGV4dA==" }, payloads.Select(m => m.Payload).Order());
         }
     }
 
