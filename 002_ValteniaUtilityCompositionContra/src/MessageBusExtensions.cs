@@ -141,6 +141,7 @@ public static class MessageBusExtensions
         var identifier = new SubscriptionIdentity(topicDescription.ExchangeName, GetLocationAwareQueueName(queueName, routingLocation));
         var settings = new SubscriptionSettings<TRequestMessage>
                        {
+                           RequestMessageConverter = topicDescription.RequestConverter,
                            Filter = GetLocationAwareFilter(routingLocation, filter),
                            RequeueDelay = requeueDelay ?? TimeSpan.Zero,
                            IsTemporary = isTemporary,
@@ -276,6 +277,8 @@ public static class MessageBusExtensions
         var identifier = new SubscriptionIdentity(topicDescription.ExchangeName, GetRoutingTagsAwareQueueName(queueName, routingTagList));
         var settings = new SubscriptionSettings<TRequestMessage, TReplyMessage>
                     {
+                        RequestMessageConverter = topicDescription.RequestConverter,
+                        ReplyMessageConverter = topicDescription.ReplyConverter,
                         Filter = filter,
                         RequeueDelay = requeueDelay ?? TimeSpan.Zero,
                         IsTemporary = isTemporary,
@@ -303,6 +306,8 @@ public static class MessageBusExtensions
         var identifier = new SubscriptionIdentity(topicDescription.ExchangeName, GetLocationAwareQueueName(queueName, routingLocation));
         var settings = new SubscriptionSettings<TRequestMessage, TReplyMessage>
                        {
+                           RequestMessageConverter = topicDescription.RequestConverter,
+                           ReplyMessageConverter = topicDescription.ReplyConverter,
                            Filter = GetLocationAwareFilter(routingLocation, filter),
                            RequeueDelay = requeueDelay ?? TimeSpan.Zero,
                            IsTemporary = isTemporary,

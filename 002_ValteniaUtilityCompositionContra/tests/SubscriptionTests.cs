@@ -35,7 +35,9 @@ public class SubscriptionTests
     {
         var (bus, calls) = Recorder.Bus();
         var tags = new RoutingTagsList { new RoutingTags { { "location", "site1" } } };
-        var topic = new TopicDescription<Request, EmptyReplyMessage>("ex", null, null);
+        var requestConverter = DispatchProxy.Create<IMessageConverter<Request>, Recorder>();
+        var replyConverter = DispatchProxy.Create<IMessageConverter<EmptyReplyMessage>, Recorder>();
+        var topic = new TopicDescription<Request, EmptyReplyMessage>("ex", requestConverter, replyConverter);
         var filter = new FilterOperation();
 
         bus.AddSubscription(topic, "q", tags, _ => { }, filter, TimeSpan.FromSeconds(3), true, 5);
@@ -46,6 +48,8 @@ public class SubscriptionTests
         var settings = Assert.IsType<SubscriptionSettings<Request, EmptyReplyMessage>>(args[1]);
         Assert.Equal((filter, TimeSpan.FromSeconds(3), true, 5, tags),
             (settings.Filter, settings.RequeueDelay, settings.IsTemporary, settings.MaxMessageCount, settings.RoutingTagsList));
+        Assert.Same(requestConverter, settings.RequestMessageConverter);
+        Assert.Same(replyConverter, settings.ReplyMessageConverter);
     }
 
     [Fact]
