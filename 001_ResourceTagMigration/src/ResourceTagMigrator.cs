@@ -7,18 +7,18 @@ using EasyNetQ.Management.Client;
 using EasyNetQ.Management.Client.Model;
 using Valtenia.Utility.Composition.Contracts.Communication.Messaging;
 using Valtenia.Utility.Logging.Contract;
-using ILogger = Microsoft.Extensions.Logging.ILogger;
+using Microsoft.Extensions.Logging;
 
 namespace ResourceTagMigration
 {
     [ExcludeFromCodeCoverage]
     internal class ResourceTagMigrator
     {
-        private readonly Microsoft.Extensions.Logging.ILogger<ResourceTagMigrator> _logger;
+        private readonly ILogger<ResourceTagMigrator> _logger;
         private readonly ManagementClient _managementClient;
         private const string newLocationKey = "rt_location";
 
-        public ResourceTagMigrator(Microsoft.Extensions.Logging.ILogger<ResourceTagMigrator> logger, ManagementClient managementClient)
+        public ResourceTagMigrator(ILogger<ResourceTagMigrator> logger, ManagementClient managementClient)
         {
             _logger = logger;
             _managementClient = managementClient;
