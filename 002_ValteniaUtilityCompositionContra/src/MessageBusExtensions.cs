@@ -339,7 +339,7 @@ public static class MessageBusExtensions
                              {
                                  HeaderName = Location,
                                  Type = FilterOperationType.Equals,
-                                 ParameterValue = string.IsNullOrWhiteSpace(routingLocation) ? (string?)string.Empty : routingLocation
+                                 ParameterValue = string.IsNullOrWhiteSpace(routingLocation) ? string.Empty : routingLocation
                              };
         
         // The caller's filter and the location check must both pass, so they are joined with And
