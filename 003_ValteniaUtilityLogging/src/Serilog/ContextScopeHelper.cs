@@ -10,7 +10,7 @@ namespace Valtenia.Utility.Logging.Serilog;
 /// </summary>
 public static class ContextScopeHelper
 {
-    internal static AsyncLocal<ImmutableDictionary<string, string>> LocalItems = (new AsyncLocal<ImmutableDictionary<string, string>>());
+    internal static AsyncLocal<ImmutableDictionary<string, string>> LocalItems = new AsyncLocal<ImmutableDictionary<string, string>>();
 
     private static ImmutableDictionary<string, string> Items
     {
@@ -25,7 +25,7 @@ public static class ContextScopeHelper
     {
         // The bookmark is taken before the change, so disposing restores a key's previous value
         // after it has been overwritten.
-        var scope = new CustomScope(Items, global::Serilog.Context.LogContext.PushProperty(key, (object?)value));
+        var scope = new CustomScope(Items, global::Serilog.Context.LogContext.PushProperty(key, value));
         Items = Items.ContainsKey(key) ? Items.Remove(key).Add(key, value) : Items.Add(key, value);
         return scope;
     }
@@ -34,14 +34,14 @@ public static class ContextScopeHelper
     {
         // Reusing a key with the same value is allowed. The property is pushed again, but Items
         // stays unchanged.
-        var keyExists = TryGetValue(key: key, itemValue: out var keyExistsItemValue);
-        if (keyExists && keyExistsItemValue != value)
+        var keyExists = TryGetValue(key: key, itemValue: out var existingValue);
+        if (keyExists && existingValue != value)
         {
             throw new InvalidOperationException(
                 $"Key '{key}' already exists in scope with value '{Items[key] ?? "<null>"}'. Cannot overwrite with value '{value}'.");
         }
 
-        var scope = new CustomScope(Items, global::Serilog.Context.LogContext.PushProperty(key, (object?)value));
+        var scope = new CustomScope(Items, global::Serilog.Context.LogContext.PushProperty(key, value));
 
         if (!keyExists)
         {

@@ -20,7 +20,7 @@ internal static class LogLevelMapper
             LogEventLevel.Information => 40000,
             LogEventLevel.Verbose => 10000,
             LogEventLevel.Warning => 60000,
-            _ => 00000
+            _ => 0
         };
     }
 

@@ -106,9 +106,9 @@ internal class Vpms3JsonFormatter : ITextFormatter
         // is written as JSON null.
         if (logEvent.Properties.ContainsKey(key: propertyName))
         {
-            if (logEvent.Properties[key: propertyName] is ScalarValue firstProperty)
+            if (logEvent.Properties[key: propertyName] is ScalarValue scalarValue)
             {
-                return firstProperty.Value;
+                return scalarValue.Value;
             }
         }
 

@@ -107,7 +107,7 @@ namespace Valtenia.Utility.Logging.Serilog
 
         internal static void OnConfigurationChange(IConfiguration configuration)
         {
-            var newDefaultLogLevelString = configuration["Vpms3Logging:LogLevel:Default"];
+            var newDefaultLogLevelString = configuration[$"{LogLevelSectionKey}:{DefaultLogSourceKey}"];
             // Enum.TryParse is case-sensitive here and also accepts numeric strings. A missing key
             // gives null, which fails to parse and logs the warning.
             if (Enum.TryParse(newDefaultLogLevelString, out Microsoft.Extensions.Logging.LogLevel newDefaultLogLevel))
